@@ -22,6 +22,13 @@ public sealed class Files : IDisposable
         return p;
     }
 
+    string Bytes(string name, byte[] data)
+    {
+        string p = Path.Combine(Dir, name);
+        File.WriteAllBytes(p, data);
+        return p;
+    }
+
     public string World(string name, params double[] v) =>
         Write(name, string.Join("\n", v.Select(x => x.ToString("R", System.Globalization.CultureInfo.InvariantCulture))) + "\n");
 
@@ -48,9 +55,7 @@ public sealed class Files : IDisposable
             Encoding.ASCII.GetBytes(p.Code).CopyTo(code, 0);
             w.Write(code);
         }
-        string path = Path.Combine(Dir, name);
-        File.WriteAllBytes(path, ms.ToArray());
-        return path;
+        return Bytes(name, ms.ToArray());
     }
 
     /// <summary>A TIFF with only an IFD: (tag, type, values); types 3 SHORT, 12 DOUBLE, 2 ASCII (one string).</summary>
@@ -81,9 +86,7 @@ public sealed class Files : IDisposable
         }
         data.AddRange(U32(0));
         data.AddRange(tail);
-        string path = Path.Combine(Dir, name);
-        File.WriteAllBytes(path, data.ToArray());
-        return path;
+        return Bytes(name, data.ToArray());
     }
 
     /// <summary>The record count in the layer index and the text records of a written .mcd.</summary>
