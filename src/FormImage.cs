@@ -307,6 +307,7 @@ namespace MCPlugIn
 
                     double e0, n0, w, h, rot;
                     wf.Place(cols, rows, out e0, out n0, out w, out h, out rot);
+                    double found = rot;
                     if (!useRotation.Checked) rot = 0d;
                     // The rotation's sign is flipped for the drawing. With rotation turned off the
                     // image is still placed from the rotated world file, and only the angle is
@@ -320,7 +321,7 @@ namespace MCPlugIn
                     sb.AppendLine(string.Format(CultureInfo.InvariantCulture,
                         "OK   {0}  {1}x{2} px  ({3})\r\n     {4}\r\n     lower-left E {5:0.000} N {6:0.000}  size {7:0.000} x {8:0.000} m  pixel {9:0.####} m{10}{11}",
                         Path.GetFileName(f), cols, rows, g.Source, note, e0, n0, w, h, w / cols,
-                        Math.Abs(rot) > 1e-9 || (!useRotation.Checked && wf.Rotated) ? string.Format(CultureInfo.InvariantCulture, "  rotation {0:0.####} deg anticlockwise{1}", rot, useRotation.Checked ? "" : " (ignored)") : "",
+                        Math.Abs(rot) > 1e-9 || (!useRotation.Checked && wf.Rotated) ? string.Format(CultureInfo.InvariantCulture, "  rotation {0:0.####} deg anticlockwise{1}", found, useRotation.Checked ? "" : " (ignored)") : "",
                         skew > 0.0001 ? "  (skewed: best-fit rotation)" : ""));
                 }
                 catch (Exception ex) { sb.AppendLine("FAIL " + Path.GetFileName(f) + ": " + ex.Message); }
