@@ -73,9 +73,9 @@ namespace MCPlugIn
                 if (t != null)
                 {
                     // Values may be separated by commas, whitespace or both. Anything other than
-                    // exactly six values leaves gt null.
+                    // exactly six numbers leaves gt null.
                     string[] f = Regex.Split(t.InnerText.Trim(), @"[\s,]+");
-                    if (f.Length == 6) { gt = new double[6]; for (int i = 0; i < 6; i++) gt[i] = double.Parse(f[i], CultureInfo.InvariantCulture); }
+                    if (f.Length == 6) { var v = new double[6]; for (int i = 0; i < 6; i++) v[i] = double.Parse(f[i], CultureInfo.InvariantCulture); gt = v; }
                 }
             }
             catch { }
