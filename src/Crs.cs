@@ -111,7 +111,7 @@ public class Crs
     /// <summary>
     /// This is the rectifying radius A; it and the alpha and beta series go to order n^6.
     /// </summary>
-    private static readonly double Arect = 6378137.0 / (1 + n) * (1 + n * n / 4 + Math.Pow(n, 4) / 64 + Math.Pow(n, 6) / 256);
+    private static readonly double Arect = a / (1 + n) * (1 + n * n / 4 + Math.Pow(n, 4) / 64 + Math.Pow(n, 6) / 256);
     private static readonly double[] alpha = {
         n/2 - 2*n*n/3 + 5*Math.Pow(n,3)/16 + 41*Math.Pow(n,4)/180 - 127*Math.Pow(n,5)/288 + 7891*Math.Pow(n,6)/37800,
         13*n*n/48 - 3*Math.Pow(n,3)/5 + 557*Math.Pow(n,4)/1440 + 281*Math.Pow(n,5)/630 - 1983433*Math.Pow(n,6)/1935360,
@@ -231,10 +231,10 @@ public class Crs
         {
             case Kinds.Geographic: lon = x; lat = y; break;
             case Kinds.WebMercator:
-                lon = x / 6378137.0 / Deg;
+                lon = x / a / Deg;
                 // This is the inverse of the spherical Mercator on radius a; its result is then
                 // treated as a WGS84 latitude.
-                lat = (2 * Math.Atan(Math.Exp(y / 6378137.0)) - Math.PI / 2) / Deg;
+                lat = (2 * Math.Atan(Math.Exp(y / a)) - Math.PI / 2) / Deg;
                 break;
             default: TmInverse(x, y, Zone, out lat, out lon); break;
         }
@@ -245,8 +245,8 @@ public class Crs
         {
             case Kinds.Geographic: ox = lon; oy = lat; break;
             case Kinds.WebMercator:
-                ox = 6378137.0 * lon * Deg;
-                oy = 6378137.0 * Math.Log(Math.Tan(Math.PI / 4 + lat * Deg / 2));
+                ox = a * lon * Deg;
+                oy = a * Math.Log(Math.Tan(Math.PI / 4 + lat * Deg / 2));
                 break;
             default: TmForward(lat, lon, dst.Zone, out ox, out oy); break;
         }
