@@ -40,12 +40,12 @@ namespace MCPlugIn
 
             var add = new Button { Text = "Add images...", AutoSize = true };
             var remove = new Button { Text = "Remove", AutoSize = true };
-            var sizes = new Button { Text = "...", Width = 30 };
+            var outputBrowse = new Button { Text = "...", Width = 30 };
             var go = new Button { Text = "Write .mcd", AutoSize = true };
             var close = new Button { Text = "Close", AutoSize = true, DialogResult = DialogResult.Cancel };
             add.Click += delegate { AddImages(); };
             remove.Click += delegate { if (list.SelectedIndex >= 0) { images.RemoveAt(list.SelectedIndex); Refill(); } };
-            sizes.Click += delegate { BrowseOutput(); };
+            outputBrowse.Click += delegate { BrowseOutput(); };
             go.Click += delegate { WriteMcd(); };
             this.CancelButton = close;
 
@@ -67,15 +67,15 @@ namespace MCPlugIn
                 new Label { Text = "Images with no CRS are in:", AutoSize = true, Padding = new Padding(12, 6, 0, 0) },
                 fallback });
 
-            var row2 = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(4) };
-            row2.Controls.AddRange(new Control[] {
+            var scaleRow = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(4) };
+            scaleRow.Controls.AddRange(new Control[] {
                 useScale,
                 new Label { Text = "Factor (e.g. 1.000123 or 1/0.99975):", AutoSize = true, Padding = new Padding(8, 6, 0, 0) },
                 scaleFactor,
                 new Label { Text = "Point E,N:", AutoSize = true, Padding = new Padding(8, 6, 0, 0) },
                 scalePoint });
 
-            var row3 = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(4) };
+            var pointRow = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(4) };
             var mcdBrowse = new Button { Text = "...", Width = 30 };
             var usePoint = new Button { Text = "Use point", AutoSize = true };
             mcdBrowse.Click += delegate
@@ -84,14 +84,14 @@ namespace MCPlugIn
                     if (dlg.ShowDialog(this) == DialogResult.OK) jobMcd.Text = dlg.FileName;
             };
             usePoint.Click += delegate { UseJobPoint(); };
-            row3.Controls.AddRange(new Control[] {
+            pointRow.Controls.AddRange(new Control[] {
                 new Label { Text = "Scale point from job .mcd:", AutoSize = true, Padding = new Padding(0, 6, 0, 0) },
                 jobMcd, mcdBrowse,
                 new Label { Text = "Point no:", AutoSize = true, Padding = new Padding(8, 6, 0, 0) }, pointNo, usePoint });
 
-            var row4 = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(4) };
-            row4.Controls.AddRange(new Control[] {
-                new Label { Text = "Output .mcd:", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, output, sizes });
+            var outputRow = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(4) };
+            outputRow.Controls.AddRange(new Control[] {
+                new Label { Text = "Output .mcd:", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, output, outputBrowse });
 
             var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(4) };
             bottom.Controls.AddRange(new Control[] { close, go, Attribution.Create() });
@@ -102,9 +102,9 @@ namespace MCPlugIn
 
             this.Controls.Add(split);
             this.Controls.Add(bottom);
-            this.Controls.Add(row4);
-            this.Controls.Add(row3);
-            this.Controls.Add(row2);
+            this.Controls.Add(outputRow);
+            this.Controls.Add(pointRow);
+            this.Controls.Add(scaleRow);
             this.Controls.Add(convert);
             this.Controls.Add(top);
 
@@ -230,13 +230,13 @@ namespace MCPlugIn
             if (!uint.TryParse(pointNo.Text.Trim(), out no)) { report.Text = "Enter a point number."; return; }
             try
             {
-                double e, n, h; string name;
-                if (!McdPoints.Find(jobMcd.Text.Trim(), no, out e, out n, out h, out name))
+                double e, n, h; string code;
+                if (!McdPoints.Find(jobMcd.Text.Trim(), no, out e, out n, out h, out code))
                 { report.Text = "Point " + no + " isn't in " + Path.GetFileName(jobMcd.Text); return; }
                 scalePoint.Text = e.ToString("0.000", CultureInfo.InvariantCulture) + "," + n.ToString("0.000", CultureInfo.InvariantCulture);
                 useScale.Checked = true;
                 report.Text = string.Format(CultureInfo.InvariantCulture, "Scale point = point {0} {1}: E {2:0.000} N {3:0.000} from {4}",
-                    no, name, e, n, Path.GetFileName(jobMcd.Text));
+                    no, code, e, n, Path.GetFileName(jobMcd.Text));
             }
             catch (Exception ex) { report.Text = "Couldn't read the job: " + ex.Message; }
         }
@@ -328,17 +328,17 @@ namespace MCPlugIn
             }
 
             if (placed.Count == 0) { sb.AppendLine("Nothing written."); report.Text = sb.ToString(); return; }
-            string st = layer.Text.Trim();
-            if (st.Length == 0) st = "IMAGE";
+            string layerName = layer.Text.Trim();
+            if (layerName.Length == 0) layerName = "IMAGE";
             // The layer name is cut to 19 characters and an empty one falls back to IMAGE.
-            if (st.Length > 19) st = st.Substring(0, 19);
+            if (layerName.Length > 19) layerName = layerName.Substring(0, 19);
             try
             {
                 // If the save dialog is cancelled, the path stays empty and the write fails into
                 // the catch below.
                 if (output.Text.Trim().Length == 0) BrowseOutput();
-                McdImageWriter.Write(output.Text.Trim(), st, 0x808080, placed);
-                sb.AppendLine().AppendLine("Wrote " + placed.Count + " image(s) on layer " + st + " to " + output.Text.Trim());
+                McdImageWriter.Write(output.Text.Trim(), layerName, 0x808080, placed);
+                sb.AppendLine().AppendLine("Wrote " + placed.Count + " image(s) on layer " + layerName + " to " + output.Text.Trim());
                 sb.AppendLine("In miniCAD: File > Merge this .mcd into your job. Keep the images where they are; the .mcd stores their full paths.");
             }
             catch (Exception ex) { sb.AppendLine("Could not write .mcd: " + ex.Message); }
