@@ -171,7 +171,7 @@ namespace MCPlugIn
         private static void Select(ComboBox c, string epsg)
         {
             for (int i = 0; i < c.Items.Count; i++)
-                if ((c.Items[i] as Crs) != null && ((Crs)c.Items[i]).Epsg.ToString() == epsg) { c.SelectedIndex = i; return; }
+                if (c.Items[i] is Crs k && k.Epsg.ToString() == epsg) { c.SelectedIndex = i; return; }
         }
 
         private void AddImages()
@@ -181,10 +181,9 @@ namespace MCPlugIn
                 InitialDirectory = Directory.Exists(lastFolder) ? lastFolder : "" })
             {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                string[] picked = dlg.FileNames;
                 // Duplicates are matched on the path with case ignored, so picking the same file
                 // twice adds it only once.
-                foreach (string f in picked)
+                foreach (string f in dlg.FileNames)
                     if (!images.Exists(delegate(string x) { return string.Equals(x, f, StringComparison.OrdinalIgnoreCase); }))
                         images.Add(f);
                 lastFolder = Path.GetDirectoryName(dlg.FileNames[0]);

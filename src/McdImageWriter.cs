@@ -22,10 +22,10 @@ namespace MCPlugIn
         const int TextMax = 60;                         // longer names run across texts joined by the chain
         const ushort DrawBehind = 0x40, LinkedChild = 0x200, LinkedParent = 0x400;
 
-        static System.Text.Encoding GetCp1252()
+        static Encoding GetCp1252()
         {
-            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
-            return System.Text.Encoding.GetEncoding(1252);
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            return Encoding.GetEncoding(1252);
         }
         static readonly Encoding Cp1252 = GetCp1252();
 
@@ -43,7 +43,7 @@ namespace MCPlugIn
             ushort chain = 0;
             // Chain numbers start at 1 because 0 means unchained. More than 65535 images would
             // wrap the number.
-            foreach (McdImage im in images) recs.AddRange(Records(im, (ushort)(++chain)));
+            foreach (McdImage im in images) recs.AddRange(Records(im, ++chain));
             using (BinaryWriter w = new BinaryWriter(File.Create(path)))
             {
                 //      Header
@@ -103,10 +103,10 @@ namespace MCPlugIn
 
         static string Width(double w)
         {
-            string s = w.ToString("0.#####", System.Globalization.CultureInfo.InvariantCulture);
+            string s = w.ToString("0.#####", CultureInfo.InvariantCulture);
             // The justify field is 14 bytes with a terminating NUL, so at most 13 characters fit,
             // and extra decimals are given up to fit.
-            if (s.Length > 13) s = w.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
+            if (s.Length > 13) s = w.ToString("0.###", CultureInfo.InvariantCulture);
             return s;
         }
 
