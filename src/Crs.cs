@@ -80,17 +80,17 @@ public class Crs
             if (s!.Substring(m.Index + m.Length).Trim().Trim(']').Length == 0)
                 return int.Parse(m.Groups[1].Value);
         // ArcGIS datum-specific names: "GDA2020_MGA_Zone_56", "GDA_1994_MGA_Zone_51".
-        Match a = Regex.Match(s!, @"(GDA[ _]?2020|GDA[ _]?1994|GDA[ _]?94)[^""]*?MGA[ _]zone[ _](\d+)", RegexOptions.IgnoreCase);
+        Match mga = Regex.Match(s!, @"(GDA[ _]?2020|GDA[ _]?1994|GDA[ _]?94)[^""]*?MGA[ _]zone[ _](\d+)", RegexOptions.IgnoreCase);
         // Zone digits are not range-checked; an unsupported zone yields a code that Get will not
         // find.
-        if (a.Success)
+        if (mga.Success)
         {
-            int zone = int.Parse(a.Groups[2].Value);
-            return (a.Groups[1].Value.Contains("2020") ? 7800 : 28300) + zone;
+            int zone = int.Parse(mga.Groups[2].Value);
+            return (mga.Groups[1].Value.Contains("2020") ? 7800 : 28300) + zone;
         }
         // ESRI WKT1 names like "WGS_1984_UTM_Zone_56S" carry no EPSG code, so derive it:
-        Match b = Regex.Match(s!, @"WGS[ _]?(?:19)?84[^""]*?UTM[ _]zone[ _](\d+)S", RegexOptions.IgnoreCase);
-        if (b.Success) return 32700 + int.Parse(b.Groups[1].Value);
+        Match utm = Regex.Match(s!, @"WGS[ _]?(?:19)?84[^""]*?UTM[ _]zone[ _](\d+)S", RegexOptions.IgnoreCase);
+        if (utm.Success) return 32700 + int.Parse(utm.Groups[1].Value);
         // Name tests run only after the authority and MGA checks, so a projected CRS wrapping a
         // GEOGCS is not read as geographic; the GEOGCS patterns are also anchored to the start of
         // the text.
